@@ -150,10 +150,10 @@ namespace PackageExtracter
             string fileDest = "";
             for (int i = 1; i < folders.Length - 1; i++)
             {
-                fileDest += "\\" + folders[i];
+                fileDest += Path.DirectorySeparatorChar + folders[i];
             }
             fileDest = location + fileDest;
-            string filePath = fileDest + "\\" + folders.Last();
+            string filePath = fileDest + Path.DirectorySeparatorChar + folders.Last();
             if (!IsInsideLocation(filePath))
             {
                 if (verify == TARVERIFY_PASS)

@@ -178,8 +178,13 @@ namespace PackageExtracter
             {
                 Directory.CreateDirectory(fileDest);
             }
+            if (header[FILETYPE_OFFSET] == (byte)'5')
+            {
+                Directory.CreateDirectory(filePath);
+                return false;
+            }
             fileDest = filePath;
-            FileStream stream = new FileStream(fileDest, FileMode.Append, FileAccess.Write);
+            FileStream stream = new FileStream(fileDest, FileMode.Create, FileAccess.Write);
             writer = new BinaryWriter(stream);
             switch (verify)
             {
@@ -271,7 +276,7 @@ namespace PackageExtracter
                             NAMEPREFIX_OFFSET, NAMEPREFIX_SIZE);
                         string temp = (Encoding.ASCII.GetString(header,
                             FILENAME_OFFSET, FILENAME_SIZE));
-                        filename = "/" + temp;
+                        filename = filename.TrimEnd('\0') + "/" + temp;
                     }
                     #endregion
                 }
@@ -304,7 +309,7 @@ namespace PackageExtracter
             return (((n / TAR_BLOCKSZ) * TAR_BLOCKSZ) + ((n % TAR_BLOCKSZ != 0) ? TAR_BLOCKSZ : 0));
         }
 
-        long TarSize(long n) { if (n < TAR_BLOCKSZ) { return (TAR_BLOCKSZ); } else { return (BlockSized(n)); } }
+        long TarSize(long n) { if (n > 0 && n < TAR_BLOCKSZ) { return (TAR_BLOCKSZ); } else { return (BlockSized(n)); } }
 
         bool CharCompare(byte[] c, char[] v, int offset, int nPlaces)
         {

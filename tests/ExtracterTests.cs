@@ -89,5 +89,42 @@ namespace PackageExtracter.Tests
             Assert.Equal(Extracter.PACKAGEEXTRACTER_SUCCESS, rtn);
             Assert.Equal(new[] { "a.txt" }, Files(destination));
         }
+
+        [Fact]
+        public void FoldersAndEmptyFilesKeepTheEntriesAfterThem()
+        {
+            string destination = Path.Combine(work, "out");
+
+            int rtn = Extract(Package(("pkg/", null), ("pkg/sub/", null), ("pkg/a.txt", "alpha"), ("pkg/empty.txt", ""), ("pkg/z.txt", "zulu")), destination);
+
+            Assert.Equal(Extracter.PACKAGEEXTRACTER_SUCCESS, rtn);
+            Assert.True(Directory.Exists(Path.Combine(destination, "sub")));
+            Assert.Equal(new[] { "a.txt", "empty.txt", "z.txt" }, Files(destination));
+            Assert.Equal("", File.ReadAllText(Path.Combine(destination, "empty.txt")));
+            Assert.Equal("zulu", File.ReadAllText(Path.Combine(destination, "z.txt")));
+        }
+
+        [Fact]
+        public void ExtractingTwiceLeavesTheFilesUnchanged()
+        {
+            byte[] package = Package(("pkg/a.txt", "alpha"));
+            string destination = Path.Combine(work, "out");
+
+            Extract(package, destination);
+            Extract(package, destination);
+
+            Assert.Equal("alpha", File.ReadAllText(Path.Combine(destination, "a.txt")));
+        }
+
+        [Fact]
+        public void LongPathLandsAtItsFullPath()
+        {
+            string folders = new string('d', 60) + "/" + new string('e', 60);
+            string destination = Path.Combine(work, "out");
+
+            Extract(Package(("pkg/" + folders + "/f.txt", "foxtrot")), destination);
+
+            Assert.Equal("foxtrot", File.ReadAllText(Path.Combine(destination, folders, "f.txt")));
+        }
     }
 }

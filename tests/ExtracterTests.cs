@@ -7,9 +7,14 @@ using Xunit;
 
 namespace PackageExtracter.Tests
 {
-    public class ExtracterTests
+    public class ExtracterTests : IDisposable
     {
         readonly string work = Directory.CreateTempSubdirectory().FullName;
+
+        public void Dispose()
+        {
+            Directory.Delete(work, true);
+        }
 
         // Writes a ustar package; an entry whose text is null is a folder.
         byte[] Package(params (string name, string text)[] entries)

@@ -91,15 +91,15 @@ namespace PackageExtracter
         
         public int Extract()
         {
-            bool rtn = false;
+            bool rtn = true;
             while (bytesRead < dataSize)
             {
 
-                rtn = ExtractFile();
+                rtn &= ExtractFile();
             }
             if (rtn == false)
             {
-                return 0;
+                return Extracter.PACKAGEEXTRACTER_FAILURE;
             }
 
             return 0;
@@ -133,19 +133,20 @@ namespace PackageExtracter
             int verify;
             try
             {
-                header = reader.ReadBytes(USTAR_HDRSIZE);
+                reader.Read(header, 0, USTAR_HDRSIZE);
                 bytesRead += USTAR_HDRSIZE;
             }
             catch
             {
+                bytesRead = dataSize;
                 return false;
             }
             verify = VerifyHeader(header, out filename, out filelen);
             if (String.IsNullOrEmpty(filename))
             {
-                return false;
+                return verify == TARVERIFY_BLANK_HEADER;
             }
-            filename = filename.Remove(filename.IndexOf('\0'));
+            filename = filename.Split('\0')[0];
             string[] folders = filename.Split('/');
             string fileDest = "";
             for (int i = 1; i < folders.Length - 1; i++)
@@ -181,7 +182,7 @@ namespace PackageExtracter
             if (header[FILETYPE_OFFSET] == (byte)'5')
             {
                 Directory.CreateDirectory(filePath);
-                return false;
+                return true;
             }
             fileDest = filePath;
             FileStream stream = new FileStream(fileDest, FileMode.Create, FileAccess.Write);
@@ -225,7 +226,7 @@ namespace PackageExtracter
                     files.Add(filename);
                     writer.Close();
                     #endregion
-                    return false;
+                    return bytesRead <= dataSize;
             }
             return false;
         }

@@ -77,7 +77,7 @@ namespace PackageExtracter.Tests
 
             int rtn = Extract(Package(("pkg/../../evil.txt", "evil"), ("pkg/a.txt", "alpha")), destination);
 
-            Assert.Equal(Extracter.PACKAGEEXTRACTER_SUCCESS, rtn);
+            Assert.Equal(Extracter.PACKAGEEXTRACTER_FAILURE, rtn);
             Assert.False(File.Exists(Path.Combine(work, "evil.txt")));
             Assert.Equal(new[] { "a.txt" }, Files(destination));
         }
@@ -91,8 +91,24 @@ namespace PackageExtracter.Tests
 
             int rtn = Extract(package, destination);
 
-            Assert.Equal(Extracter.PACKAGEEXTRACTER_SUCCESS, rtn);
+            Assert.Equal(Extracter.PACKAGEEXTRACTER_FAILURE, rtn);
             Assert.Equal(new[] { "a.txt" }, Files(destination));
+        }
+
+        [Fact]
+        public void PackageThatCannotBeReadReturnsFailure()
+        {
+            string destination = Path.Combine(work, "out");
+            byte[] package = Package(("pkg/a.txt", new string('a', 1300)));
+            string path = Path.Combine(work, "locked.tar");
+            File.WriteAllBytes(path, package);
+
+            using (new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None))
+            {
+                Assert.Equal(Extracter.PACKAGEEXTRACTER_FAILURE, Extracter.ExtractPackage(path, destination));
+            }
+            Assert.Equal(Extracter.PACKAGEEXTRACTER_FAILURE, Extract(package.Take(1024).ToArray(), destination));
+            Assert.Equal(Extracter.PACKAGEEXTRACTER_FAILURE, Extract(Encoding.ASCII.GetBytes("not a package"), destination));
         }
 
         [Fact]
@@ -125,11 +141,13 @@ namespace PackageExtracter.Tests
         public void LongPathLandsAtItsFullPath()
         {
             string folders = new string('d', 60) + "/" + new string('e', 60);
+            string name = new string('n', 96);
             string destination = Path.Combine(work, "out");
 
-            Extract(Package(("pkg/" + folders + "/f.txt", "foxtrot")), destination);
+            Extract(Package(("pkg/" + folders + "/f.txt", "foxtrot"), ("pkg/" + name, "november")), destination);
 
             Assert.Equal("foxtrot", File.ReadAllText(Path.Combine(destination, folders, "f.txt")));
+            Assert.Equal("november", File.ReadAllText(Path.Combine(destination, name)));
         }
     }
 }

@@ -6,7 +6,7 @@ namespace PackageExtracter
     {
         public static int ExtractPackage(string csPackageName, string csDestLocation)
         {
-            int rtn = 0;
+            int rtn = PACKAGEEXTRACTER_SUCCESS;
             if (PACKAGEEXTRACTER_SUCCESS == rtn)
             {
                 Directory.CreateDirectory(csDestLocation);

@@ -102,7 +102,7 @@ namespace PackageExtracter
                 return Extracter.PACKAGEEXTRACTER_FAILURE;
             }
 
-            return 0;
+            return Extracter.PACKAGEEXTRACTER_SUCCESS;
         }
 
         bool ExtractFile()

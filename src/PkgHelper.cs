@@ -86,7 +86,7 @@ namespace PackageExtracter
             {
                 reader.Close();
             }
-            catch ( Exception e ) { }
+            catch { }
         }
         
         public int Extract()
@@ -179,13 +179,12 @@ namespace PackageExtracter
             {
                 Directory.CreateDirectory(fileDest);
             }
-            if (header[FILETYPE_OFFSET] == (byte)'5')
+            if (header[FILETYPE_OFFSET] == '5')
             {
                 Directory.CreateDirectory(filePath);
                 return true;
             }
-            fileDest = filePath;
-            FileStream stream = new FileStream(fileDest, FileMode.Create, FileAccess.Write);
+            FileStream stream = new FileStream(filePath, FileMode.Create, FileAccess.Write);
             writer = new BinaryWriter(stream);
             switch (verify)
             {
@@ -208,7 +207,7 @@ namespace PackageExtracter
                     #endregion
                     #region Read the file data
                     int bytesread = 0;
-                    byte[] filedata = new byte[USTAR_HDRSIZE];
+                    byte[] filedata;
                     while (bytesread < datalen)
                     {
                         try
@@ -217,7 +216,7 @@ namespace PackageExtracter
                             writer.Write(filedata, 0, (int)Math.Max(0, Math.Min(filedata.Length, filelen - bytesread)));
                             bytesread += USTAR_HDRSIZE;
                         }
-                        catch (Exception e)
+                        catch
                         {
                             return false;
                         }
@@ -251,14 +250,14 @@ namespace PackageExtracter
                     // Treat the checksum value as spaces
                     if (i >= CHECKSUM_START && i < FILETYPE_OFFSET)
                     {
-                        sum += (uint)' ';
+                        sum += ' ';
                     }
                     else
                     {
                         sum += header[i];
                     }
                 }
-                if (sum != (uint)CharsToInt64(header, CHECKSUM_START, CHECKSUM_SIZE, 8))
+                if (sum != CharsToInt64(header, CHECKSUM_START, CHECKSUM_SIZE, 8))
                 {
                     rtn = TARVERIFY_CHECKSUM_FAIL;
                 }
@@ -266,7 +265,7 @@ namespace PackageExtracter
                 {
                     filelen = CharsToInt64(header, FILESIZE_OFFSET, FILESIZE_SIZE, 8);
                     #region Verify the filename
-                    if (header[NAMEPREFIX_OFFSET] == (byte)'\0')
+                    if (header[NAMEPREFIX_OFFSET] == '\0')
                     {
                         filename = Encoding.ASCII.GetString(header,
                             FILENAME_OFFSET, FILENAME_SIZE);
@@ -275,9 +274,8 @@ namespace PackageExtracter
                     {
                         filename = Encoding.ASCII.GetString(header,
                             NAMEPREFIX_OFFSET, NAMEPREFIX_SIZE);
-                        string temp = (Encoding.ASCII.GetString(header,
-                            FILENAME_OFFSET, FILENAME_SIZE));
-                        filename = filename.TrimEnd('\0') + "/" + temp;
+                        filename = filename.TrimEnd('\0') + "/" + Encoding.ASCII.GetString(header,
+                            FILENAME_OFFSET, FILENAME_SIZE);
                     }
                     #endregion
                 }

@@ -56,7 +56,7 @@ namespace PackageExtracter
         const string USTAR_VERSION = "00";
 
 
-        string filename, location;
+        string archiveName, location;
         BinaryReader reader;
         BinaryWriter writer;
         long dataSize;
@@ -67,7 +67,7 @@ namespace PackageExtracter
         {
             try
             {
-                this.filename = archiveName;
+                this.archiveName = archiveName;
                 this.location = location;
                 this.dataSize = (new FileInfo(archiveName)).Length;
                 this.bytesRead = 0;
@@ -206,22 +206,22 @@ namespace PackageExtracter
                     long datalen = TarSize(filelen);
                     #endregion
                     #region Read the file data
-                    int bytesread = 0;
+                    int fileBytesRead = 0;
                     byte[] filedata;
-                    while (bytesread < datalen)
+                    while (fileBytesRead < datalen)
                     {
                         try
                         {
                             filedata = reader.ReadBytes(USTAR_HDRSIZE);
-                            writer.Write(filedata, 0, (int)Math.Max(0, Math.Min(filedata.Length, filelen - bytesread)));
-                            bytesread += USTAR_HDRSIZE;
+                            writer.Write(filedata, 0, (int)Math.Max(0, Math.Min(filedata.Length, filelen - fileBytesRead)));
+                            fileBytesRead += USTAR_HDRSIZE;
                         }
                         catch
                         {
                             return false;
                         }
                     }
-                    bytesRead += bytesread;
+                    bytesRead += fileBytesRead;
                     files.Add(filename);
                     writer.Close();
                     #endregion
